@@ -6,7 +6,7 @@ using AntennaCore.OpenEms;
 using AntennaDesigner.Charts;
 using ScottPlot;
 
-class Program
+partial class Program
 {
     static async Task<int> Main(string[] args)
     {
@@ -18,7 +18,7 @@ class Program
         var quick = args.Any(x => x.Equals("--standard", StringComparison.OrdinalIgnoreCase) || x.Equals("--quick", StringComparison.OrdinalIgnoreCase));
         var wantsGain = args.Any(x => x.Equals("--gain", StringComparison.OrdinalIgnoreCase));
         if (cpu) OpenEmsRunner.Backend = SimulationBackend.Cpu;
-        var progress = new Progress<SimulationProgress>(p =>
+        var progress = new SyncProgress<SimulationProgress>(p =>
         {
             if (p.LogLine != null) Console.WriteLine(p.LogLine);
             if (p.Load != null) Console.WriteLine("LOAD: " + p.Load);
@@ -32,8 +32,10 @@ class Program
         // the --view numbers is also a non-flag token, so it must come after the path.
         var path = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) ?? "projects/sample_pifa.ame";
         var dir = Path.GetDirectoryName(Path.GetFullPath(path))!;
-        (var project, var model) = LoadProject(path, drawOnly: ArgValue("--view") is not null);
-        if (ArgValue("--view") is { } view)
+        // --view alone, as the last argument, has no value and frames the antenna.
+        var view = args.Any(a => a.Equals("--view", StringComparison.OrdinalIgnoreCase)) ? ArgValue("--view") ?? "" : null;
+        (var project, var model) = Load(path, drawOnly: view is not null);
+        if (view is not null)
         {
             var parts = view.Split(',')
                 .Select(t => double.TryParse(t.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN)
@@ -42,8 +44,8 @@ class Program
             // model at the 900:700 image ratio.
             var (cx, cy, size) = parts.Length == 3 && parts.All(double.IsFinite)
                 ? (parts[0], parts[1], parts[2])
-                : DefaultFocus(model, 900.0 / 700.0);
-            RenderPng(model, Path.ChangeExtension(path, ".png"), width: 900, height: 700, focus: (cx, cy, size));
+                : Focus(model, 900.0 / 700.0);
+            Draw(model, Path.ChangeExtension(path, ".png"), width: 900, height: 700, focus: (cx, cy, size));
             return 0;
         }
 
@@ -61,7 +63,7 @@ class Program
             var result = await OpenEmsRunner.RunAsync(project, model, progress: progress);
             if (result.FarField == null)
                 throw new InvalidOperationException(result.Error ?? "far field calculation failed");
-            SavePatternPngs(result.FarField, dir);
+            ReportFarField(result.FarField, dir);
             return 0;
         }
 
@@ -75,8 +77,9 @@ class Program
         var sim = await OpenEmsRunner.RunAsync(project, model, progress: progress);
         if (sim.PortResults == null)
             throw new InvalidOperationException(sim.Error ?? "S11 calculation failed");
-        PrintResonance(sim.PortResults, dir);
-        if (sim.FarField != null) SavePatternPngs(sim.FarField, dir);
+        ReportPort(sim.PortResults, dir);
+        PlotS11(new ReferenceTrace("openEMS", sim.PortResults.FrequencyHz, sim.PortResults.S11dB), null, path);
+        if (sim.FarField != null) ReportFarField(sim.FarField, dir);
         return 0;
 
         string? ArgValue(string name)
@@ -117,40 +120,6 @@ class Program
         return (project, geometry.Model);
     }
 
-    internal static void ApplyFeed(ImportResult r, string[] args)
-    {
-        var feedAt = ArgValue("--feed-at");
-        double x = 0, y = 0;
-        if (feedAt != null)
-        {
-            // --feed-at takes priority; --feed is only read when --feed-at is absent.
-            if (!ImportResult.TryParsePoint(feedAt, ref x, ref y))
-                throw new ArgumentException("--feed-at needs x,y in mm, not '" + feedAt + "'");
-            // The callback's success flag decides the outcome; a false return means the point is
-            // not on copper.
-            if (r.PlaceFeedAt == null || !r.PlaceFeedAt(x, y, new List<string>()))
-                throw new InvalidOperationException($"no copper at {x:0.##}, {y:0.##} mm: the feed must be on the copper of the antenna");
-        }
-        else
-        {
-            var feed = ArgValue("--feed");
-            if (feed != null)
-            {
-                int index = r.FindFeed(feed);
-                if (index < 0 || r.PlaceFeed == null)
-                    throw new InvalidOperationException($"no feed pad matches '{feed}' (candidates: {(r.FeedChoices.Count > 0 ? string.Join(", ", r.FeedChoices) : "none")})");
-                r.PlaceFeed(index, new List<string>());
-            }
-        }
-
-        string? ArgValue(string name)
-        {
-            int index = Array.FindIndex(args, a => a.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (index < 0 || index + 1 >= args.Length) return null;
-            return args[index + 1];
-        }
-    }
-
     internal static (double cx, double cy, double size) DefaultFocus(EvaluatedModel model, double ratio)
     {
         var metal = model.MetalLayers.SelectMany(l => model.On(l.Name)).ToList();
@@ -162,39 +131,14 @@ class Program
         var small = metal.Where(s => PolygonArea(s) < 0.25 * boardArea).ToList();
         var b = Bounds(small.Count > 0 ? small : metal);
         foreach (var feed in model.Feeds)
-            b = (Math.Min(b.minX, feed.Start.X), Math.Min(b.minY, feed.Start.Y), Math.Max(b.maxX, feed.Start.X), Math.Max(b.maxY, feed.Start.Y));
+            b = (Math.Min(b.MinX, feed.Start.X), Math.Min(b.MinY, feed.Start.Y), Math.Max(b.MaxX, feed.Start.X), Math.Max(b.MaxY, feed.Start.Y));
         // The margin is at least 3 mm or 20 % of the larger extent, e.g. a 40 mm wide region gets
         // 8 mm on each side.
-        double margin = Math.Max(3, 0.2 * Math.Max(b.maxX - b.minX, b.maxY - b.minY));
+        double margin = Math.Max(3, 0.2 * Math.Max(b.MaxX - b.MinX, b.MaxY - b.MinY));
         // size is a half-height; the horizontal half-extent is divided by the aspect ratio so the
         // wider side still fits once the width is multiplied back by the ratio.
-        double size = Math.Max((b.maxY - b.minY) / 2 + margin, ((b.maxX - b.minX) / 2 + margin) / ratio);
-        return ((b.minX + b.maxX) / 2, (b.minY + b.maxY) / 2, size);
-    }
-
-    internal static (double minX, double minY, double maxX, double maxY) Bounds(IEnumerable<EvaluatedShape> shapes)
-    {
-        var points = shapes.SelectMany(s => s.Polygon).ToList();
-        // Throws on an empty shape set, since Min and Max need at least one point.
-        return (points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
-    }
-
-    internal static double Area((double minX, double minY, double maxX, double maxY) b)
-        => (b.maxX - b.minX) * (b.maxY - b.minY);
-
-    /// <summary>
-    /// Shoelace formula; the absolute value makes the result independent of vertex winding.
-    /// </summary>
-    internal static double PolygonArea(EvaluatedShape s)
-    {
-        var points = s.Polygon;
-        double sum = 0;
-        for (int i = 0; i < points.Count; i++)
-        {
-            var next = points[(i + 1) % points.Count];
-            sum += points[i].X * next.Y - next.X * points[i].Y;
-        }
-        return Math.Abs(sum) / 2;
+        double size = Math.Max((b.MaxY - b.MinY) / 2 + margin, ((b.MaxX - b.MinX) / 2 + margin) / ratio);
+        return ((b.MinX + b.MaxX) / 2, (b.MinY + b.MaxY) / 2, size);
     }
 
     internal static (float left, float top, float right, float bottom, double xMin, double xMax, double yMin, double yMax) RenderPng(
@@ -318,15 +262,6 @@ class Program
         var stem = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, Path.GetFileNameWithoutExtension(path));
         s11Plot.SavePng(stem + "_s11.png", 900, 450);
         vswrPlot.SavePng(stem + "_vswr.png", 900, 450);
-    }
-
-    internal static double Vswr(double db)
-    {
-        // Converts dB to reflection magnitude, e.g. -10 dB gives 0.316 and VSWR 1.92. The cap
-        // below 1 keeps the denominator nonzero at 0 dB or above, and the result is further capped
-        // at 20.
-        double gamma = Math.Min(Math.Pow(10, db / 20), 0.999999);
-        return Math.Min((1 + gamma) / (1 - gamma), 20);
     }
 
     internal static void SavePatternPngs(FarFieldResult ff, string dir)

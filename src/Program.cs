@@ -5,7 +5,7 @@ using AntennaCore.OpenEms;
 using AntennaDesigner.Charts;
 using ScottPlot;
 
-internal class Program
+internal partial class Program
 {
     // drawOnly: a model that builds with errors is still drawn, the errors become warnings.
     internal static (AntennaProject Project, EvaluatedModel Model) Load(string path, bool drawOnly = false)

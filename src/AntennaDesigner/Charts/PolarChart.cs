@@ -40,7 +40,7 @@ public static class PolarChart
             double a = angleDeg * Math.PI / 180;
             // XY measures phi from +x (cos on x); XZ/YZ measure theta from +z, so sine and cosine
             // swap and 0° points up.
-            return cut.Plane == PatternPlane.Xy
+            return cut.Plane == PatternPlane.XY
                 ? (gainRadius * Math.Cos(a), gainRadius * Math.Sin(a))
                 : (gainRadius * Math.Sin(a), gainRadius * Math.Cos(a));
         }
@@ -52,8 +52,8 @@ public static class PolarChart
                 .Select((a, i) => at(a, r(dbi[i])))
                 .ToArray();
             var curve = plot.Add.ScatterLine(
-                [.. pts.Select(p => p.X)],
-                [.. pts.Select(p => p.Y)]);
+                pts.Select(p => p.X).ToArray(),
+                pts.Select(p => p.Y).ToArray());
             curve.Color = color;
             curve.LineWidth = 2;
             curve.LegendText = name;
@@ -70,8 +70,8 @@ public static class PolarChart
 
         string axisLabel = cut.Plane switch
         {
-            PatternPlane.Xy => "XY plane (θ = 90°), angle = φ from +x",
-            PatternPlane.Xz => "XZ plane (φ = 0°/180°), angle = θ from +z",
+            PatternPlane.XY => "XY plane (θ = 90°), angle = φ from +x",
+            PatternPlane.XZ => "XZ plane (φ = 0°/180°), angle = θ from +z",
             _ => "YZ plane (φ = 90°/270°), angle = θ from +z"
         };
 
@@ -81,13 +81,13 @@ public static class PolarChart
         {
             double rr = r(g);
             var circle = plot.Add.ScatterLine(
-                [.. ring.Select(a => at(a, rr).X)],
-                [.. ring.Select(a => at(a, rr).Y)]);
+                ring.Select(a => at(a, rr).X).ToArray(),
+                ring.Select(a => at(a, rr).Y).ToArray());
             circle.Color = grey;
             circle.LineWidth = 1;
             // Ring labels sit at 80° in the XY plane and at 10° otherwise, so they stay off the 0°
             // and 90° spokes.
-            var (tx, ty) = at(cut.Plane == PatternPlane.Xy ? 80 : 10, rr);   // ring label
+            var (tx, ty) = at(cut.Plane == PatternPlane.XY ? 80 : 10, rr);   // ring label
             var txt = plot.Add.Text($"{g:0}", tx, ty);
             txt.LabelFontSize = 10;
             txt.LabelFontColor = Colors.Gray;
@@ -128,7 +128,7 @@ public static class PolarChart
 
     public static string Tip(PatternCut cut, int i)
     {
-        string angle = cut.Plane == PatternPlane.Xy
+        string angle = cut.Plane == PatternPlane.XY
             ? $"φ = {cut.AngleDeg[i]:0}°"
             : $"θ' = {cut.AngleDeg[i]:0}° from +z";
         return $"{cut.Plane} plane, {angle}\nVertical (Eθ) {cut.VerticalDbi[i]:F1} dBi" +
