@@ -124,7 +124,7 @@ public static class OpenEmsModelWriter
         for (int i = lines.Count - 1; i > 0; i--)
         {
             int cells = (int)Math.Ceiling((lines[i] - lines[i - 1]) / coreCell - 1e-9);
-            lines.InsertRange(i, Enumerable.Range(1, cells - 1).Select(k => lines[i - 1] + k * (lines[i] - lines[i - 1]) / cells));
+            lines.InsertRange(i, Enumerable.Range(1, cells - 1).Select(k => lines[i - 1] + k * (lines[i] - lines[i - 1]) / cells).ToArray());
         }
         double low = lines[0], high = lines[^1];
         for (double step = coreCell; lines[^1] < high + margin || low - lines[0] < margin;)
