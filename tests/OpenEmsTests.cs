@@ -4,15 +4,19 @@ using Xunit;
 
 public class OpenEmsTests
 {
-    // |S11| of -5, -12, -20, -11, -6 dB at 1..5 GHz, with the given input impedances.
+    // A five-point sweep at 1..5 GHz with the given |S11| in dB and input impedances of 50, 100, 25 - j10, 50 and 50 Ω.
     private static PortResults Port(params double[] s11Db) => new([1e9, 2e9, 3e9, 4e9, 5e9],
         s11Db.Select(db => new Complex(Math.Pow(10, db / 20), 0)).ToArray(), [50, 100, new Complex(25, -10), 50, 50], []);
 
     [Fact]
     public void ResonanceFindsTheMinimumAndItsBand()
     {
-        Assert.Equal((3e9, -20, 2e9, 4e9), Port(-5, -12, -20, -11, -6).Resonance(-10).Round());
-        Assert.Equal((2e9, -8, null, null), Port(-5, -8, -6, -4, -12.5 + 8).Resonance(-10).Round());
+        var (frequency, db, low, high) = Port(-5, -12, -20, -11, -6).Resonance(-10);
+        Assert.Equal((3e9, 2e9, 4e9), (frequency, low, high));
+        Assert.Equal(-20, db, 9);
+        // A minimum above the threshold has no band.
+        (frequency, db, low, high) = Port(-5, -8, -6, -4, -4.5).Resonance(-10);
+        Assert.Equal((2e9, null, null), (frequency, low, high));
     }
 
     [Fact]
@@ -65,17 +69,19 @@ public class OpenEmsTests
     {
         var farField = FarField();
         double Db(double g) => 10 * Math.Log10(0.5 * g);
+        IEnumerable<double> Linear(double[] dbi) => dbi.Select(d => Math.Round(Math.Pow(10, d / 10) / 0.5, 9));
         var xy = farField.Cut(PatternPlane.XY);
         Assert.Equal([0, 90, 180, 270, 360], xy.AngleDeg);
-        Assert.Equal([10, 11, 12, 13, 14], xy.VerticalDbi.Select(d => Math.Round(Math.Pow(10, d / 10) * 2, 9)));
+        Assert.Equal([10, 11, 12, 13, 14], Linear(xy.VerticalDbi));
         Assert.Equal(Db(3), xy.HorizontalDbi[0], 9);
         // YZ: theta 0..180 at phi 90, then 360 - theta back up at phi 270.
         var yz = farField.Cut(PatternPlane.YZ);
         Assert.Equal([0, 45, 90, 135, 180, 180, 225, 270, 315, 360], yz.AngleDeg);
-        Assert.Equal([11, 11, 11, 11, 11, 13, 13, 13, 13, 13], yz.VerticalDbi.Select(d => Math.Round(Math.Pow(10, d / 10) * 2, 9)));
-        Assert.Equal([1, 2, 3, 4, 5, 5, 4, 3, 2, 1], yz.HorizontalDbi.Select(d => Math.Round(Math.Pow(10, d / 10) * 2, 9)));
+        Assert.Equal([11, 11, 11, 11, 11, 13, 13, 13, 13, 13], Linear(yz.VerticalDbi));
+        Assert.Equal([1, 2, 3, 4, 5, 5, 4, 3, 2, 1], Linear(yz.HorizontalDbi));
         Assert.Equal(Db(11 + 1), yz.TotalDbi[0], 9);
-        Assert.Equal(12, farField.Cut(PatternPlane.XZ).VerticalDbi.Skip(5).Select(d => Math.Round(Math.Pow(10, d / 10) * 2, 9)).First());
+        // XZ: phi 0 (index 0), then phi 180 (index 2).
+        Assert.Equal([10, 10, 10, 10, 10, 12, 12, 12, 12, 12], Linear(farField.Cut(PatternPlane.XZ).VerticalDbi));
     }
 
     [Fact]
@@ -85,10 +91,4 @@ public class OpenEmsTests
         var (dbi, theta, phi) = FarField().PeakGain();
         Assert.Equal((10 * Math.Log10(0.5 * 19), 180, 360), (dbi, theta, phi));
     }
-}
-
-internal static class TupleRounding
-{
-    public static (double, double, double?, double?) Round(this (double F, double Db, double? Low, double? High) r) =>
-        (r.F, Math.Round(r.Db, 9), r.Low, r.High);
 }

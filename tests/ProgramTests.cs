@@ -23,7 +23,7 @@ public class ProgramTests
         return path;
     }
 
-    private static string Main(params string[] args)
+    private static string RunMain(params string[] args)
     {
         var output = new StringWriter();
         var console = Console.Out;
@@ -48,17 +48,17 @@ public class ProgramTests
     public void ViewDrawsWithWarningsWhileASimulationRefuses()
     {
         string path = Project(p => p["Shapes"]!.AsArray().Add(JsonNode.Parse("""{ "Layer": "Nowhere", "Rect": [0, 0, 1, 1] }""")));
-        Assert.Contains("warning: a shape is on layer 'Nowhere'", Main(path, "--view"));
+        Assert.Contains("warning: a shape is on layer 'Nowhere'", RunMain(path, "--view"));
         var png = File.ReadAllBytes(Path.ChangeExtension(path, ".png"));
         Assert.Equal((900, 700), ((png[18] << 8) | png[19], (png[22] << 8) | png[23]));
-        Assert.Contains("'Nowhere'", Assert.Throws<InvalidOperationException>(() => Main(path, "--fast")).Message);
+        Assert.Contains("'Nowhere'", Assert.Throws<InvalidOperationException>(() => RunMain(path, "--fast")).Message);
     }
 
     [Fact]
     public void DefaultRunReportsResonanceCouplingAndWritesItsFiles()
     {
         string path = Project(p => p["Feeds"]!.AsArray().Add(JsonNode.Parse("""{ "Name": "Aux", "Layer": "Top", "Start": [6, 22] }""")));
-        string output = Main(path, "--fast");
+        string output = RunMain(path, "--fast");
         Assert.Contains("LOAD: ", output);
         Assert.Matches(@"Resonance 2\.\d{4} GHz, S11 -\d+\.\d\d dB, Zin", output);
         Assert.Contains("S21 to Aux at resonance", output);
@@ -70,7 +70,7 @@ public class ProgramTests
     public void GainReportsTheFarFieldAndDrawsItsCuts()
     {
         string path = Project();
-        var far = System.Text.RegularExpressions.Regex.Match(Main(path, "--gain", "--fast"),
+        var far = System.Text.RegularExpressions.Regex.Match(RunMain(path, "--gain", "--fast"),
             @"Far field 2\.4500 GHz: Dmax (\S+) dBi, efficiency (\S+) %, peak gain \S+ dBi at theta \d+°, phi \d+°");
         Assert.True(far.Success);
         Assert.InRange(double.Parse(far.Groups[1].Value), 1, 8);
@@ -80,7 +80,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void MissingToolsComeBackAsErrors()
+    public async Task MissingToolsComeBackAsErrors()
     {
         string path = Project(), tools = Directory.CreateTempSubdirectory().FullName, oldPath = Environment.GetEnvironmentVariable("PATH")!;
         var project = AntennaProject.Load(path);
@@ -89,13 +89,13 @@ public class ProgramTests
         try
         {
             Environment.SetEnvironmentVariable("PATH", tools);
-            var none = OpenEmsRunner.RunAsync(project, model).GetAwaiter().GetResult();
+            var none = await OpenEmsRunner.RunAsync(project, model);
             Assert.Null(none.PortResults);
             Assert.Contains("openEMS", none.Error);
 
             // openEMS without nf2ff: the port results stay, the far field does not.
             File.CreateSymbolicLink(Path.Combine(tools, "openEMS"), oldPath.Split(':').Select(d => Path.Combine(d, "openEMS")).First(File.Exists));
-            var noFarField = OpenEmsRunner.RunAsync(project, model).GetAwaiter().GetResult();
+            var noFarField = await OpenEmsRunner.RunAsync(project, model);
             Assert.NotNull(noFarField.PortResults);
             Assert.Null(noFarField.FarField);
             Assert.Contains("nf2ff", noFarField.Error);

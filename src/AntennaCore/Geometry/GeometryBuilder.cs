@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using AntennaCore.Model;
 
 namespace AntennaCore.Geometry;
@@ -52,6 +53,7 @@ public sealed class EvaluatedModel
 
 public sealed record GeometryResult(EvaluatedModel? Model, IReadOnlyList<string> Errors)
 {
+    [MemberNotNullWhen(true, nameof(Model))]
     public bool Success => Errors.Count == 0;
 }
 

@@ -42,7 +42,7 @@ public static class OpenEmsRunner
         {
             return new SimulationResult(null, null, error);
         }
-        if (model.Feeds.Count == 0 || !File.Exists(Path.Combine(work, "port_ut1")) || !File.Exists(Path.Combine(work, "port_it1")))
+        if (model.Feeds.Count == 0 || Enumerable.Range(1, model.Feeds.Count).Any(n => !File.Exists(Path.Combine(work, $"port_ut{n}")) || !File.Exists(Path.Combine(work, $"port_it{n}"))))
         {
             return new SimulationResult(null, null, "openEMS wrote no port probe data in " + work);
         }
