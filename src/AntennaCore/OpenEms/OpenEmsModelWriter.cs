@@ -36,7 +36,7 @@ public static class OpenEmsModelWriter
         var feedsAndVias = model.Feeds.Select(f => f.Start).Concat(model.Vias.Select(v => v.Position)).ToList();
         var x = MeshLines(outlines.Select(p => p.X), feedsAndVias.Select(p => p.X), coreCell, airCell, minCell, margin);
         var y = MeshLines(outlines.Select(p => p.Y), feedsAndVias.Select(p => p.Y), coreCell, airCell, minCell, margin);
-        var z = MeshLines(model.MetalLayers.Select(l => l.Z).Concat(model.Boards.SelectMany(b => new[] { b.Z, b.Z + b.Thickness })).Append(zLow).Append(zHigh),
+        var z = MeshLines(model.MetalLayers.Select(l => l.Z).Concat(model.Boards.SelectMany(b => new[] { b.Z, b.Z + b.Thickness })),
             model.Feeds.SelectMany(f => new[] { f.ZLow, (f.ZLow + f.ZHigh) / 2, f.ZHigh }), coreCell, airCell, minCell, margin);
 
         static XElement P(string name, double[] p) => new(name, new XAttribute("X", p[0]), new XAttribute("Y", p[1]), new XAttribute("Z", p[2]));
