@@ -6,8 +6,6 @@ namespace AntennaCore.Model;
 // An antenna project (.ame): plain JSON, lengths in mm, points as [x, y].
 public sealed class AntennaProject
 {
-    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
-
     public List<Board> Boards { get; set; } = [];
     public List<Shape> Shapes { get; set; } = [];
     public List<Feed> Feeds { get; set; } = [];
@@ -20,7 +18,7 @@ public sealed class AntennaProject
 
     public static AntennaProject Load(string path)
     {
-        var project = JsonSerializer.Deserialize<AntennaProject>(File.ReadAllText(path), Options)
+        var project = JsonSerializer.Deserialize<AntennaProject>(File.ReadAllText(path))
             ?? throw new InvalidDataException(path + " holds no project");
         project.FilePath = Path.GetFullPath(path);
         return project;

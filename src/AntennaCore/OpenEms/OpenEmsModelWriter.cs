@@ -9,7 +9,7 @@ namespace AntennaCore.OpenEms;
 // and the rectilinear mesh.
 public static class OpenEmsModelWriter
 {
-    public const double C0 = 299792458;
+    private const double C0 = 299792458;
 
     // Copper for the first metal layer, shading towards blue for the last.
     public static (byte R, byte G, byte B) MetalColor(int index, int count)

@@ -49,8 +49,8 @@ public static class OpenEmsRunner
 
         // Each port's voltage and current as openEMS's scripts take them: U, I, the incident and reflected waves.
         var frequencies = Enumerable.Range(0, Points).Select(i => settings.StartHz + (settings.StopHz - settings.StartHz) * i / (Points - 1)).ToArray();
-        var ports = model.Feeds.Select((feed, i) => (Feed: feed, U: Spectrum(work, "port_ut" + (i + 1), frequencies.Append(settings.FarFieldHz)),
-            I: Spectrum(work, "port_it" + (i + 1), frequencies.Append(settings.FarFieldHz)))).ToList();
+        var analysed = frequencies.Append(settings.FarFieldHz).ToArray();
+        var ports = model.Feeds.Select((feed, i) => (Feed: feed, U: Spectrum(work, "port_ut" + (i + 1), analysed), I: Spectrum(work, "port_it" + (i + 1), analysed))).ToList();
         Complex Incident(int f) => (ports[0].U[f] + ports[0].Feed.Impedance * ports[0].I[f]) / 2;
         Complex Reflected(int port, int f) => ports[port].U[f] - (ports[port].U[f] + ports[port].Feed.Impedance * ports[port].I[f]) / 2;
         var results = new PortResults(frequencies, frequencies.Select((_, f) => Reflected(0, f) / Incident(f)).ToArray(),
@@ -135,7 +135,6 @@ public static class OpenEmsRunner
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         await process.WaitForExitAsync();
-        process.WaitForExit();
         return process.ExitCode == 0 ? null : $"{tool} exited with code {process.ExitCode}";
     }
 }
