@@ -165,7 +165,7 @@ partial class Program
             {
                 var polygon = plot.Add.Polygon(shape.Polygon.Select(p => p.X).ToArray(), shape.Polygon.Select(p => p.Y).ToArray());
                 polygon.FillColor = color;
-                polygon.LineColor = color.WithAlpha((byte)1);
+                polygon.LineColor = color.WithAlpha(1.0);
                 if (first) polygon.LegendText = name;
                 first = false;
             }

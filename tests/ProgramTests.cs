@@ -51,6 +51,9 @@ public class ProgramTests
         Assert.Contains("warning: a shape is on layer 'Nowhere'", RunMain(path, "--view"));
         var png = File.ReadAllBytes(Path.ChangeExtension(path, ".png"));
         Assert.Equal((900, 700), ((png[18] << 8) | png[19], (png[22] << 8) | png[23]));
+        // The board's outline is drawn in its own green, opaque.
+        var pixels = SkiaSharp.SKBitmap.Decode(png).Pixels;
+        Assert.Contains(pixels, c => c.Red < 100 && c.Green > 100 && c.Blue < 100);
         Assert.Contains("'Nowhere'", Assert.Throws<InvalidOperationException>(() => RunMain(path, "--fast")).Message);
     }
 
