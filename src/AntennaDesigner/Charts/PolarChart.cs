@@ -23,7 +23,7 @@ public static class PolarChart
     // The curve's own max rounded up to the next multiple of 5: a 26.7 dBi peak
     // puts the chart rim at 30; a 14.2 dBi peak would put it at 15 instead.
     public static double TopDb(FarFieldResult ff) =>
-        Math.Ceiling(ff.PeakGain().Item1 / 5) * 5;
+        Math.Ceiling(ff.PeakGain().Dbi / 5) * 5;
 
     public static Traces Draw(Plot plot, PatternCut cut, double topDb,
         double rangeDb = 40, double stepDb = 10)
@@ -79,15 +79,15 @@ public static class PolarChart
         // subtraction; stepDb must be positive or the loop never ends.
         for (double g = topDb; g >= bottom - 1e-9; g -= stepDb)
         {
-            double rr = r(g);
+            double ringRadius = r(g);
             var circle = plot.Add.ScatterLine(
-                ring.Select(a => at(a, rr).X).ToArray(),
-                ring.Select(a => at(a, rr).Y).ToArray());
+                ring.Select(a => at(a, ringRadius).X).ToArray(),
+                ring.Select(a => at(a, ringRadius).Y).ToArray());
             circle.Color = grey;
             circle.LineWidth = 1;
             // Ring labels sit at 80° in the XY plane and at 10° otherwise, so they stay off the 0°
             // and 90° spokes.
-            var (tx, ty) = at(cut.Plane == PatternPlane.XY ? 80 : 10, rr);   // ring label
+            var (tx, ty) = at(cut.Plane == PatternPlane.XY ? 80 : 10, ringRadius);
             var txt = plot.Add.Text($"{g:0}", tx, ty);
             txt.LabelFontSize = 10;
             txt.LabelFontColor = Colors.Gray;
