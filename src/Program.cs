@@ -281,7 +281,7 @@ internal partial class Program
     internal static void ReportFarField(FarFieldResult farField, string dir)
     {
         var (gain, theta, phi) = farField.PeakGain();
-        Console.WriteLine($"Far field {farField.FrequencyHz / 1e9:F4} GHz: Dmax {farField.DirectivityDbi:F2} dBi, efficiency {farField.Efficiency:P1}, " + $"peak gain {gain:F2} dBi at theta {theta:F0}°, phi {phi:F0}°");
+        Console.WriteLine($"Far field {farField.FrequencyHz / 1e9:F4} GHz: Dmax {farField.DirectivityDbi:F2} dBi, efficiency {farField.Efficiency:P1}, peak gain {gain:F2} dBi at theta {theta:F0}°, phi {phi:F0}°");
         farField.SaveCsv(Path.Combine(dir, "pattern.csv"));
         // A single top level is shared by all three cuts, so the charts have a common scale.
         double top = PolarChart.TopDb(farField);
